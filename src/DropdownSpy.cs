@@ -35,7 +35,7 @@ public static class DropdownSpy
     /// Harmony patches the first public instance SetChoices with three parameters. If none exists,
     /// First throws and the patch fails.
     /// </summary>
-    private static MethodBase TargetMethod()
+    internal static MethodBase TargetMethod()
     {
         return typeof(SIDropdown).GetMethods(BindingFlags.Public | BindingFlags.Instance)
             .First(m => m.Name == "SetChoices" && m.GetParameters().Length == 3);
@@ -294,8 +294,8 @@ public static class DropdownSpy
     }
 
     /// <summary>
-    /// This only logs, at most the first 15 choices. Every error is caught so the game's SetChoices
-    /// still runs.
+    /// Logs at most the first 15 choices, then walks the binding tree once per session (Probe).
+    /// Every error is caught so the game's SetChoices still runs.
     /// </summary>
     static void Prefix(SIDropdown __instance, Il2CppSystem.Collections.Generic.List<TypedValue> choices)
     {
@@ -310,6 +310,7 @@ public static class DropdownSpy
                 sb.Append($"\n   [{i}] ").Append(Describe(choices[i], 0));
             }
             Log.LogInfo(sb.ToString());
+            Probe(__instance);
         }
         catch (Exception e) { Log.LogError("spy: " + e.Message); }
     }

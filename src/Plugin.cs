@@ -17,9 +17,11 @@ public class Plugin : BasePlugin
         AddComponent<Runner>();
         try
         {
-            // Only the FriendlyDivision class is patched. A failure is logged and loading
-            // continues.
-            new Harmony("telnotro.matchtablets").PatchAll(typeof(FriendlyDivision));
+            // FriendlyDivision and DropdownSpy are patched with the same instance. A failure is
+            // logged and loading continues.
+            var harmony = new Harmony("telnotro.matchtablets");
+            harmony.PatchAll(typeof(FriendlyDivision));
+            harmony.PatchAll(typeof(DropdownSpy));
         }
         catch (System.Exception e) { Log.LogError("Harmony: " + e); }
         Log.LogInfo("Master League MOD cargado");
@@ -59,6 +61,7 @@ public class Runner : MonoBehaviour
         try { SquadExport.Tick(); } catch { }
         try { MatchMenu.Tick(); } catch { }
         try { MatchReport.Tick(); } catch { }
+        try { DropdownSpy.Poll(); } catch { }
         // Everything below runs at most once a second.
         if (Time.unscaledTime < _next) { return; }
         _next = Time.unscaledTime + 1f;
@@ -66,6 +69,7 @@ public class Runner : MonoBehaviour
         // step.
         try { MatchReport.EnsureButton(); } catch (System.Exception e) { BepInEx.Logging.Logger.CreateLogSource("MLReport").LogError("boton: " + e.Message); }
         try { SquadExport.EnsureButton(); } catch (System.Exception e) { BepInEx.Logging.Logger.CreateLogSource("MLSquad").LogError("boton: " + e.Message); }
+        try { EnsureButton(); } catch (System.Exception e) { BepInEx.Logging.Logger.CreateLogSource("MLExport").LogError("boton: " + e.Message); }
         try { Exporter.Tick(); }
         catch (System.Exception e) { BepInEx.Logging.Logger.CreateLogSource("MLExport").LogError("Tick: " + e.Message); }
     }
@@ -89,7 +93,7 @@ public class Runner : MonoBehaviour
     private float _next, _expReset;
     private Button _btn;
 
-    private static VisualElement FindByName(VisualElement e, string n)
+    internal static VisualElement FindByName(VisualElement e, string n)
     {
         if (e.name == n) return e;
         for (int i = 0; i < e.childCount; i++)
