@@ -116,7 +116,7 @@ public class PluginTests
         Close();
         Assert.Single(Files("partido"));
         Frames(2, 1f);
-        Assert.Single(Files("partido"));
+        Assert.Equal(2, Log.Split("partido-").Length);
     }
 
     [Fact]
@@ -194,22 +194,21 @@ public class PluginTests
     {
         var list = new VisualElement { name = "squad-list" };
         Match().Add(list);
-        foreach (var players in new[] { new[] { "A", "B" }, new[] { "B", "C" } })
+        foreach (var rows in new[] { new[] { "A;90", "B;80" }, new[] { "B;81", "C;70" } })
         {
             while (list.childCount > 0) { list.Remove(list[0]); }
-            foreach (string player in players)
+            foreach (string row in rows)
             {
-                var row = new VisualElement();
-                row.Add(new Label { text = player });
-                row.Add(new Label { text = "90" });
-                list.Add(row);
+                var line = new VisualElement();
+                foreach (string cell in row.Split(';')) { line.Add(new Label { text = cell }); }
+                list.Add(line);
             }
             Frames(2, 0.6f);
         }
         var button = (Button)list.parent.Find("ml-squad-button");
         button.Click();
         Assert.Equal("EXPORTADO (3)", button.text);
-        Assert.Equal(new[] { "A;90", "B;90", "C;90" }, File.ReadAllLines(Assert.Single(Files("plantilla"))));
+        Assert.Equal(new[] { "A;90", "B;81", "C;70" }, File.ReadAllLines(Assert.Single(Files("plantilla"))));
     }
 
     [Fact]
