@@ -84,7 +84,7 @@ public static class Exporter
     }
 
     // Boton tras el ancla, con sus clases.
-    internal static Button AddButton(VisualElement anchor, string name, string text, Action<Button> click)
+    internal static void AddButton(VisualElement anchor, string name, string text, Action<Button> click)
     {
         var btn = new Button();
         btn.name = name;
@@ -98,6 +98,5 @@ public static class Exporter
         });
         var box = anchor.parent;
         box.Insert(box.IndexOf(anchor) + 1, btn);
-        return btn;
     }
 }
