@@ -38,7 +38,6 @@ public class Runner : MonoBehaviour
     [System.Runtime.InteropServices.DllImport("user32.dll")]
     private static extern short GetAsyncKeyState(int vKey);
 
-    private bool _kWas;
     private bool _dWas;
 
     private void Update()
